@@ -534,6 +534,7 @@ namespace Seltalia.Util.LogSystem
         [Conditional("LOGLEVEL_DEBUG")]
         public static void Debug(string message)
         {
+            ThreadLog.Debug(message);
         }
 
         /// <summary>
@@ -543,6 +544,7 @@ namespace Seltalia.Util.LogSystem
         [Conditional("LOGLEVEL_DEBUG")]
         public static void Debug(string message, object param1)
         {
+            ThreadLog.Debug(message, param1);
         }
 
         /// <summary>
@@ -552,6 +554,7 @@ namespace Seltalia.Util.LogSystem
         [Conditional("DEBUG")]
         public static void Debug(string message, object param1, object param2)
         {
+            ThreadLog.Debug(message, param1, param2);
         }
 
         /// <summary>
@@ -561,6 +564,7 @@ namespace Seltalia.Util.LogSystem
         [Conditional("DEBUG")]
         public static void Debug(string message, object param1, object param2, object param3)
         {
+            ThreadLog.Debug(message, param1, param2, param3);
         }
 
         /// <summary>
@@ -570,6 +574,7 @@ namespace Seltalia.Util.LogSystem
         [Conditional("DEBUG")]
         public static void Debug(string message, object param1, object param2, object param3, object param4)
         {
+            ThreadLog.Debug(message, param1, param2, param3, param4);
         }
 
         /// <summary>
@@ -579,6 +584,7 @@ namespace Seltalia.Util.LogSystem
         [Conditional("LOGLEVEL_DEBUG")]
         public static void Debug(string message, params object[] parameters)
         {
+            ThreadLog.Debug(message, parameters);
         }
 
         /// <summary>
@@ -589,6 +595,7 @@ namespace Seltalia.Util.LogSystem
         public static void LogStack()
         {
             StackTrace stackTrace = new StackTrace();
+            ThreadLog.Debug(stackTrace.ToString());
         }
 
         /// <summary>
@@ -596,41 +603,47 @@ namespace Seltalia.Util.LogSystem
         /// </summary>
         public static void Info(string message)
         {
-                }
+            ThreadLog.Info(message);
+        }
 
         /// <summary>
         /// The implementation of logging method above ("Info message param1").
         /// </summary>
         public static void Info(string message, object param1)
         {
-                }
+            ThreadLog.Info(message, param1);
+        }
 
         /// <summary>
         /// The implementation of logging method above ("Info message param1 param2").
         /// </summary>
         public static void Info(string message, object param1, object param2)
         {
-                }
+            ThreadLog.Info(message, param1, param2);
+        }
 
         /// <summary>
         /// The implementation of logging method above ("Info message param1 param2 param3").
         /// </summary>
         public static void Info(string message, object param1, object param2, object param3)
         {
-                }
+            ThreadLog.Info(message, param1, param2, param3);
+        }
 
         /// <summary>
         /// The implementation of logging method above ("Info message param1 param2 param3 param4").
         /// </summary>
         public static void Info(string message, object param1, object param2, object param3, object param4)
         {
-                }
+            ThreadLog.Info(message, param1, param2, param3, param4);
+        }
 
         /// <summary>
         /// The implementation of logging method above ("Info").
         /// </summary>
         public static void Info(string message, params object[] parameters)
         {
+            ThreadLog.Info(message, parameters);
         }
 
         /// <summary>
@@ -769,6 +782,10 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Assert(bool assertion)
         {
+            if (!assertion)
+            {
+                Fail();
+            }
         }
 
         /// <summary>
@@ -779,6 +796,10 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Assert(bool assertion, string message)
         {
+            if (!assertion)
+            {
+                Fail(message);
+            }
         }
 
         /// <summary>
@@ -789,6 +810,10 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Assert(bool assertion, string message, object param1)
         {
+            if (!assertion)
+            {
+                Fail(message, param1);
+            }
         }
 
         /// <summary>
@@ -799,6 +824,10 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Assert(bool assertion, string message, object param1, object param2)
         {
+            if (!assertion)
+            {
+                Fail(message, param1, param2);
+            }
         }
 
         /// <summary>
@@ -809,6 +838,10 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Assert(bool assertion, string message, object param1, object param2, object param3)
         {
+            if (!assertion)
+            {
+                Fail(message, param1, param2, param3);
+            }
         }
 
         /// <summary>
@@ -820,6 +853,10 @@ namespace Seltalia.Util.LogSystem
         public static void Assert(bool assertion, string message, object param1, object param2, object param3,
                                   object param4)
         {
+            if (!assertion)
+            {
+                Fail(message, param1, param2, param3, param4);
+            }
         }
 
         /// <summary>
@@ -830,6 +867,10 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Assert(bool assertion, string message, params object[] parameters)
         {
+            if (!assertion)
+            {
+                Fail(message, parameters);
+            }
         }
 
         /// <summary>
@@ -840,6 +881,7 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Fail()
         {
+            ThreadLog.Error("Assertion failed");
         }
 
         /// <summary>
@@ -850,6 +892,7 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Fail(Exception e)
         {
+            ThreadLog.Error("{0}", e);
         }
 
         /// <summary>
@@ -860,6 +903,7 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Fail(string message)
         {
+            ThreadLog.Error(message);
         }
 
         /// <summary>
@@ -870,6 +914,7 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Fail(string message, object param1)
         {
+            ThreadLog.Error(message, param1);
         }
 
         /// <summary>
@@ -880,6 +925,7 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Fail(string message, object param1, object param2)
         {
+            ThreadLog.Error(message, param1, param2);
         }
 
         /// <summary>
@@ -890,6 +936,7 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Fail(string message, object param1, object param2, object param3)
         {
+            ThreadLog.Error(message, param1, param2, param3);
         }
 
         /// <summary>
@@ -900,6 +947,7 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Fail(string message, object param1, object param2, object param3, object param4)
         {
+            ThreadLog.Error(message, param1, param2, param3, param4);
         }
 
         /// <summary>
@@ -910,6 +958,7 @@ namespace Seltalia.Util.LogSystem
         [DebuggerHidden]
         public static void Fail(string message, params object[] parameters)
         {
+            ThreadLog.Error(message, parameters);
         }
 
         /// <summary>
