@@ -102,6 +102,19 @@ public class LoggingTests
 		Assert.NotEqual(first.Groups[5].Value.Trim(), second.Groups[5].Value.Trim());
 		string indent = new string(' ', lines[1].Length - "second".Length);
 		Assert.Equal(new[] { indent + "next", indent + "last" }, new[] { lines[2], lines[3] });
+
+		// A thread that starts after another has ended and been flushed takes over its log.
+		string[] ended = Capture(LogLevel.Debug, () =>
+		{
+			for (int i = 0; i < 2; i++)
+			{
+				Thread next = new Thread(() => Logging.Info("ended"));
+				next.Start();
+				next.Join();
+				Logging.Flush();
+			}
+		});
+		Assert.Equal(Line.Match(ended[0]).Groups[5].Value, Line.Match(ended[1]).Groups[5].Value);
 	}
 
 	[Fact]

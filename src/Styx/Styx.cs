@@ -188,16 +188,17 @@ namespace Styx
 				{
 					Logging.Info("LoadShowLauncher: launching update process '{0}'", updateExecutable);
 
-					Process proc = new Process();
-
-					proc.StartInfo.UseShellExecute = true;
-					proc.StartInfo.FileName = updateExecutable;
-					// The DLL path is quoted so that a path containing spaces reaches the updater
-					// as one argument.
-					proc.StartInfo.Arguments = "\"" + QuatetroLauncherDllPath + "\"";
-					proc.Start();
-					proc.WaitForExit();
-					updateReturnCode = proc.ExitCode;
+					using (Process proc = new Process())
+					{
+						proc.StartInfo.UseShellExecute = true;
+						proc.StartInfo.FileName = updateExecutable;
+						// The DLL path is quoted so that a path containing spaces reaches the updater
+						// as one argument.
+						proc.StartInfo.Arguments = "\"" + QuatetroLauncherDllPath + "\"";
+						proc.Start();
+						proc.WaitForExit();
+						updateReturnCode = proc.ExitCode;
+					}
 
 					Logging.Info("LoadShowLauncher: update process returned with '{0}'", updateReturnCode);
 				}
@@ -238,7 +239,9 @@ namespace Styx
 
 			try
 			{
-				var assm = System.Reflection.Assembly.Load(args.Name);
+				// The name is looked up among the assemblies already loaded, as loading it by name
+				// here would raise this event again.
+				var assm = Array.Find(AppDomain.CurrentDomain.GetAssemblies(), a => a.FullName == args.Name);
 				Logging.Info("AssemblyResolve: resolved to '{0}'", assm);
 				if (assm != null)
 					return assm;
@@ -252,7 +255,7 @@ namespace Styx
             // Fallback: the simple name before the first comma is loaded from this assembly's
             // directory. For example, "AppData, Version=…" becomes AppData.dll.
             var f = args.Name.Split(',');
-			var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + f[0].Trim() + ".dll";
+			var path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), f[0].Trim() + ".dll");
 			Logging.Info("AssemblyResolve: trying to load '{0}'", path);
 			return Assembly.LoadFrom(path);
 
@@ -270,8 +273,10 @@ namespace Styx
 
 			Logging.Info("LoadShowLauncher: Creating domain with application base '{0}'", setup.ApplicationBase);
 
-			// Each call creates a new domain and replaces the static domain and loader. Data
-			// between the domains passes only through SetData and GetData.
+			// Each call unloads the previous domain, creates a new one and replaces the static
+			// domain and loader. Data between the domains passes only through SetData and GetData.
+			if (domain != null)
+				AppDomain.Unload(domain);
 			domain = AppDomain.CreateDomain("styxDomain", null, setup);
 
 			Logging.Info("LoadShowLauncher: Created domain '{0}'", domain == null ? "null" : domain.FriendlyName);

@@ -199,7 +199,8 @@ namespace Seltalia.Util.LogSystem
 
         /// <summary>
         /// This property returns the calling thread's ringbuffer log.
-        /// When the calling thread does not have a thread log yet, one is created here.
+        /// When the calling thread does not have a thread log yet, one is created here, or taken over
+        /// from a thread that has ended.
         ///
         /// Note: The log is linked to the calling thread only; therefore it gets lost when
         /// the thread ends.
@@ -224,13 +225,20 @@ namespace Seltalia.Util.LogSystem
                         {
                             return internalThreadLog.ThreadLog;
                         }
+                        // The log of a thread that has ended is handed on once it is flushed, so the
+                        // list grows only with the threads that log at the same time.
+                        if (internalThreadLog.TakeOver())
+                        {
+                            threadLog = internalThreadLog.ThreadLog;
+                            return threadLog;
+                        }
                     }
 
                     // Create a new internal thread log for this thread ...
                     InternalThreadLog newInternalThreadLog =
                         new InternalThreadLog(Logging.LOG_THREAD_RINGBUFFER_SIZE);
-                    // The counter is the position in creation order: 0 for the first logging
-                    // thread, 1 for the next, and so on. Flush prints it as the thread number.
+                    // The counter is the position in creation order: 0 for the first thread log,
+                    // 1 for the next, and so on. Flush prints it as the thread number.
                     newInternalThreadLog.counter = internalThreadLogs.Count;
                     internalThreadLogs.Add(newInternalThreadLog);
 
@@ -386,7 +394,9 @@ namespace Seltalia.Util.LogSystem
                         else
                         {
                             // The read index advances before the level filter, so skipped entries
-                            // are consumed too and free their slot.
+                            // are consumed too and free their slot. The slot itself is cleared, as
+                            // logEntry is a copy.
+                            youngestThreadLog.ringBuffer[youngestThreadLog.readIndex].Clear();
                             youngestThreadLog.readIndex = (youngestThreadLog.readIndex + 1) % youngestThreadLog.ringBufferSize;
 
                             // filter entries no output writer wants to see
@@ -451,12 +461,12 @@ namespace Seltalia.Util.LogSystem
 
                             // format the log message
                             string text;
-                            // string.Format is called only when parameters exist. A message logged
-                            // without parameters may contain literal braces.
+                            // string.Format is called only when parameters exist, even null ones. A
+                            // message logged without parameters comes with an empty array and may
+                            // contain literal braces.
                             if (logEntry.parameters == null || logEntry.parameters.Length == 0)
                             {
-                                if (logEntry.param1 == null && logEntry.param2 == null && logEntry.param3 == null &&
-                                    logEntry.param4 == null)
+                                if (logEntry.parameters != null)
                                 {
                                     text = logEntry.message;
                                 }
@@ -504,8 +514,6 @@ namespace Seltalia.Util.LogSystem
                                     logOutput.outWriter.WriteLine(text);
                                 }
                             }
-
-                            logEntry.Clear();
                         }
                     }
                 }
@@ -1016,6 +1024,17 @@ namespace Seltalia.Util.LogSystem
             internal ThreadLog ThreadLog
             {
                 get { return threadLog; }
+            }
+
+            /// <summary>
+            /// Assigns this log to the calling thread if its own thread has ended and all its entries
+            /// are flushed.
+            /// </summary>
+            internal bool TakeOver()
+            {
+                if (assignedThread.IsAlive || !Empty) return false;
+                assignedThread = Thread.CurrentThread;
+                return true;
             }
 
             /// <summary>

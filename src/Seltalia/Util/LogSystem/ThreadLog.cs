@@ -6,6 +6,11 @@ namespace Seltalia.Util.LogSystem
     /// </summary>
     public class ThreadLog
     {
+        /// <summary>
+        /// Marks an entry logged without parameters, which Logging.Flush writes unformatted.
+        /// </summary>
+        private static readonly object[] NoParameters = new object[0];
+
         private readonly Logging.InternalThreadLog internalThreadLog;
 
         internal ThreadLog(Logging.InternalThreadLog internalThreadLog)
@@ -15,7 +20,7 @@ namespace Seltalia.Util.LogSystem
 
         public void Debug(string message)
         {
-            internalThreadLog.Log(LogLevel.Debug, message, null, null, null, null, null);
+            internalThreadLog.Log(LogLevel.Debug, message, null, null, null, null, NoParameters);
         }
 
         public void Debug(string message, object param1)
@@ -45,7 +50,7 @@ namespace Seltalia.Util.LogSystem
 
         public void Info(string message)
         {
-            internalThreadLog.Log(LogLevel.Info, message, null, null, null, null, null);
+            internalThreadLog.Log(LogLevel.Info, message, null, null, null, null, NoParameters);
         }
 
         public void Info(string message, object param1)
@@ -75,7 +80,7 @@ namespace Seltalia.Util.LogSystem
 
         public void Warn(string message)
         {
-            internalThreadLog.Log(LogLevel.Warn, message, null, null, null, null, null);
+            internalThreadLog.Log(LogLevel.Warn, message, null, null, null, null, NoParameters);
         }
 
         public void Warn(string message, object param1)
@@ -105,7 +110,7 @@ namespace Seltalia.Util.LogSystem
 
         public void Error(string message)
         {
-            internalThreadLog.Log(LogLevel.Error, message, null, null, null, null, null);
+            internalThreadLog.Log(LogLevel.Error, message, null, null, null, null, NoParameters);
         }
 
         public void Error(string message, object param1)
