@@ -14,7 +14,7 @@ namespace Styx
 		/// <summary>
 		/// The launcher DLL is expected in the same directory as this assembly.
 		/// </summary>
-		public static readonly string QuatetroLauncherDllPath = Path.Combine(Path.GetDirectoryName(typeof(Styx).Assembly.Location), "QuatetroLauncher.dll");
+		public static readonly string QuatetroLauncherDllPath = Path.Combine(Path.GetDirectoryName(typeof(Styx).Assembly.Location), LAUNCHER_DLL_NAME);
 		private const String LAUNCHER_DLL_NAME = "QuatetroLauncher.dll";
 
 		private static AppDomain domain;
@@ -288,31 +288,30 @@ namespace Styx
 			// launcher's value is read back after it runs.
 			domain.SetData("sessionsecret", (sessionsecretWrapper != null) ? "session" : null);
 
-			var quatetrolauncherdll = QuatetroLauncherDllPath;
-			if (!File.Exists(quatetrolauncherdll))
+			if (!File.Exists(QuatetroLauncherDllPath))
 			{
 				// On this failure and on the signature failure, the update path and the secret
 				// slot are cleared, so the caller does not act on values from an earlier run.
 				updateExecutable = null;
 				if (sessionsecretWrapper != null)
 					sessionsecretWrapper[0] = null;
-				Logging.Error("LoadShowLauncher: QuatetroLauncher DLL not found at '{0}', return -4", quatetrolauncherdll);
+				Logging.Error("LoadShowLauncher: QuatetroLauncher DLL not found at '{0}', return -4", QuatetroLauncherDllPath);
 				return -4;
 			}
 
-			if (!StyxLoaderSimple.IsSignedAssembly(quatetrolauncherdll))
+			if (!StyxLoaderSimple.IsSignedAssembly(QuatetroLauncherDllPath))
 			{
 				updateExecutable = null;
 				if (sessionsecretWrapper != null)
 					sessionsecretWrapper[0] = null;
-				Logging.Error("LoadShowLauncher: QuatetroLauncher DLL not signed at '{0}', return -5", quatetrolauncherdll);
+				Logging.Error("LoadShowLauncher: QuatetroLauncher DLL not signed at '{0}', return -5", QuatetroLauncherDllPath);
 				return -5;
 			}
 
-			Logging.Info("LoadShowLauncher: Reading QuatetroLauncher assembly from '{0}'", quatetrolauncherdll);
+			Logging.Info("LoadShowLauncher: Reading QuatetroLauncher assembly from '{0}'", QuatetroLauncherDllPath);
 
 			byte[] bdll;
-			using (FileStream fs = new FileStream(quatetrolauncherdll, FileMode.Open, FileAccess.Read, FileShare.Read))
+			using (FileStream fs = new FileStream(QuatetroLauncherDllPath, FileMode.Open, FileAccess.Read, FileShare.Read))
 			{
 				using (BinaryReader r = new BinaryReader(fs))
 				{
