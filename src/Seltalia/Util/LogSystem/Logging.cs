@@ -359,7 +359,7 @@ namespace Seltalia.Util.LogSystem
                     // The minimum head timestamp selects the thread log that holds the oldest
                     // pending entry.
                     ulong? minAge = null; // the smallest age, null if there are no log entries at all
-                    InternalThreadLog youngestThreadLog = null;
+                    InternalThreadLog oldestThreadLog = null;
 
                     // remove empty threadLogs from the copyList
                     for (int i = count; i >= 0; i--)
@@ -374,21 +374,21 @@ namespace Seltalia.Util.LogSystem
                         else if (minAge == null || age.Value < minAge.Value)
                         {
                             minAge = age.Value; // copying the struct
-                            youngestThreadLog = internalThreadLog;
+                            oldestThreadLog = internalThreadLog;
                         }
                     }
 
-                    if (youngestThreadLog != null)
+                    if (oldestThreadLog != null)
                     {
                         // look at the head of this thread log's ring buffer
-                        InternalThreadLog.LogEntry logEntry = youngestThreadLog.ringBuffer[youngestThreadLog.readIndex];
+                        InternalThreadLog.LogEntry logEntry = oldestThreadLog.ringBuffer[oldestThreadLog.readIndex];
                         // A head entry stamped after the cutoff ends this thread log's output for
                         // this flush. Entries behind it are newer still and wait for a later
                         // flush.
-                        if (youngestThreadLog.Empty || logEntry.ticks > nowTicks)
+                        if (oldestThreadLog.Empty || logEntry.ticks > nowTicks)
                         {
                             // discard all log entries after the first	
-                            copyList.Remove(youngestThreadLog);
+                            copyList.Remove(oldestThreadLog);
                             count--;
                         }
                         else
@@ -396,8 +396,8 @@ namespace Seltalia.Util.LogSystem
                             // The read index advances before the level filter, so skipped entries
                             // are consumed too and free their slot. The slot itself is cleared, as
                             // logEntry is a copy.
-                            youngestThreadLog.ringBuffer[youngestThreadLog.readIndex].Clear();
-                            youngestThreadLog.readIndex = (youngestThreadLog.readIndex + 1) % youngestThreadLog.ringBufferSize;
+                            oldestThreadLog.ringBuffer[oldestThreadLog.readIndex].Clear();
+                            oldestThreadLog.readIndex = (oldestThreadLog.readIndex + 1) % oldestThreadLog.ringBufferSize;
 
                             // filter entries no output writer wants to see
                             if (logEntry.level > maxLogLevel) continue;
@@ -437,7 +437,7 @@ namespace Seltalia.Util.LogSystem
                             {
                                 // Right-aligned within the reserved width: with width 3, thread 4
                                 // prints as "  4".
-                                string logThreadNumber = youngestThreadLog.counter.ToString();
+                                string logThreadNumber = oldestThreadLog.counter.ToString();
                                 logLine.Append(' ', maxThreadNumberLength - logThreadNumber.Length);
                                 logLine.Append(logThreadNumber);
                             }
